@@ -1,0 +1,5 @@
+public class InfoParameters
+{
+	public UserInfo userInfo;
+	public object incomingParameter;
+}

@@ -1,0 +1,7 @@
+public class UserInfo
+{
+	public string userId;
+	public string displayName;
+	public string photoUrl;
+	public int order;
+}
