@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -97,10 +98,11 @@ static class Play
 		return Zipper.UnzipString(www.text);
 	}
 
-	// the other player, in this process, over the quick match
+	// the other player, in this process, over the quick match that the game waits in
 	public static QuickMatch Opponent(string name = "Bob")
 	{
-		Thread.Sleep(300);
+		int port = int.Parse(Environment.GetEnvironmentVariable("DRIFT_MATCH_PORT"));
+		Until(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port));
 		QuickMatch match = new QuickMatch(new Player { id = "id" + name, name = name, photoUrl = string.Empty });
 		Until(() => match.opponent != null);
 		match.Send("1|<userinfo>id" + name + "</userinfo>");
