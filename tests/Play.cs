@@ -109,6 +109,17 @@ static class Play
 		return match;
 	}
 
+	// a two-player race, as far as the game's "ready"
+	public static QuickMatch MultiRace()
+	{
+		Do("click multi");
+		QuickMatch bob = Opponent();
+		Next(bob, "levelset");
+		Do("wait 2.5");
+		Next(bob, "ready");
+		return bob;
+	}
+
 	public static string Next(QuickMatch match, string element)
 	{
 		string line = null;

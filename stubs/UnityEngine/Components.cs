@@ -136,7 +136,7 @@ namespace UnityEngine
 
 		public Ray ScreenPointToRay(Vector3 position)
 		{
-			return new Ray { origin = transform.position + position, direction = transform.rotation * Vector3.forward };
+			return new Ray { origin = transform.position, direction = transform.rotation * Vector3.forward };
 		}
 	}
 }

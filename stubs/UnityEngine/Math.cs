@@ -67,11 +67,6 @@ namespace UnityEngine
 			float angle = Mathf.Acos(Mathf.Clamp(Dot(u, v), -1, 1)) * t;
 			return (u * Mathf.Cos(angle) + w * Mathf.Sin(angle)) * Mathf.Lerp(a.magnitude, b.magnitude, t);
 		}
-
-		public override string ToString()
-		{
-			return string.Format("({0:F1}, {1:F1}, {2:F1})", x, y, z);
-		}
 	}
 
 	public struct Quaternion
