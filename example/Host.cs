@@ -60,7 +60,11 @@ public static class Host
 			Run(0.1f);
 			break;
 		case "key":
-			KeyCode key = words.ElementAtOrDefault(1) == "Escape" ? KeyCode.Escape : (KeyCode)Enum.Parse(typeof(KeyCode), words.ElementAtOrDefault(1) + "Arrow");
+			KeyCode key;
+			if (!Enum.TryParse(words.ElementAtOrDefault(1) + (words.ElementAtOrDefault(1) == "Escape" ? string.Empty : "Arrow"), out key))
+			{
+				return "Unknown key: " + line + "\n";
+			}
 			Input.Hold(key, true);
 			Run(key == KeyCode.Escape ? 1 / 60f : number);
 			Input.Hold(key, false);
