@@ -143,10 +143,11 @@ namespace UnityEngine
 		internal static bool Call(Component target, string method, object arg)
 		{
 			MethodInfo m = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-			if (m == null || m.GetParameters().Length > 1) return false;
+			int parameters = m == null ? 2 : m.GetParameters().Length;
+			if (parameters > 1) return false;
 			try
 			{
-				m.Invoke(target, m.GetParameters().Length == 0 ? null : new object[] { arg });
+				m.Invoke(target, parameters == 0 ? null : new object[] { arg });
 			}
 			catch (TargetInvocationException e)
 			{
