@@ -5,6 +5,7 @@ using System.Xml;
 using System.IO;
 using System.Text;
 using System;
+using System.Globalization;
 
 public class GameLoop : MonoBehaviour 
 {
@@ -410,7 +411,7 @@ public class GameLoop : MonoBehaviour
 						cameraMode = CameraModes.REPLAY;
 						mainCam.GetComponent<SmoothFollow>().enabled = false;
 					}
-					mManager.SendMessageToAll("finish", score.ToString(), false);
+					mManager.SendMessageToAll("finish", score.ToString(CultureInfo.InvariantCulture), false);
 				}
 				else
 				{
@@ -469,7 +470,7 @@ public class GameLoop : MonoBehaviour
 			if (lines[i].Length > 0)
 			{
 				string[] tokens = lines[i].Trim().Split(',');
-				check.pos = new Vector3(float.Parse(tokens[0]), 0.05f, float.Parse(tokens[1]));
+				check.pos = new Vector3(float.Parse(tokens[0], CultureInfo.InvariantCulture), 0.05f, float.Parse(tokens[1], CultureInfo.InvariantCulture));
 				points.Add(check);
 			}
 		}
@@ -501,7 +502,7 @@ public class GameLoop : MonoBehaviour
 					cameraMode = CameraModes.REPLAY;
 					mainCam.GetComponent<SmoothFollow>().enabled = false;
 				}
-				mManager.SendMessageToAll("finish", score.ToString(), false);
+				mManager.SendMessageToAll("finish", score.ToString(CultureInfo.InvariantCulture), false);
 			}
 			else
 			{
@@ -605,7 +606,7 @@ public class GameLoop : MonoBehaviour
 						string newFileName = Path.Combine(Application.persistentDataPath, "GameRecord" + newId + currentLevel + ".gd");
 						File.WriteAllText(newFileName, Zipper.ZipString(data));
 						PlayerPrefs.SetString("LastGhostId" + currentLevel, newId);
-						if ((newFileName != fileName) && File.Exists(fileName)) File.Delete(fileName);
+						if ((newFileName != fileName) && File.Exists(fileName) && (fileName != Path.Combine(Application.persistentDataPath, "GameRecord" + currentLevel + ".gd"))) File.Delete(fileName);
 					}
 				}
 				www.Dispose();
@@ -684,6 +685,10 @@ public class GameLoop : MonoBehaviour
 			{
 				int oldScore = int.Parse(dox.DocumentElement.ChildNodes[0].SelectSingleNode("scr").InnerText);
 				postIt = (score >= oldScore);
+			}
+			else
+			{
+				postIt = true;
 			}
 		}
 		www.Dispose();
@@ -871,7 +876,7 @@ public class GameLoop : MonoBehaviour
 		break;
 		case "finish":
 			opFinish = true;
-			UpdateOpScore(float.Parse(dox.InnerText));
+			UpdateOpScore(float.Parse(dox.InnerText, CultureInfo.InvariantCulture));
 			if (gameOver)
 			{
 				StartCoroutine(ShowWinner());

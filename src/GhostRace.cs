@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 public class GhostRace : MonoBehaviour
 {
@@ -135,7 +136,7 @@ public class GhostRace : MonoBehaviour
 		if (Time.time >= timer + frequency)
 		{
 			timer = Time.time;
-			sb.AppendFormat("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}|", 
+			sb.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}|", 
 							//time
 			                (int)((Time.time-timeStarted)*sensitivity)/sensitivity,
 							//position
@@ -169,12 +170,12 @@ public class GhostRace : MonoBehaviour
 		for (int i=0;i<points.Length-1;i++)
 		{
 			string[] parts = points[i].Split(',');
-			times.Add(float.Parse(parts[0]));
-			positions.Add(new Vector3(float.Parse(parts[1]),float.Parse(parts[2]),float.Parse(parts[3])));
-			rotations.Add(Quaternion.Euler(float.Parse(parts[4]),float.Parse(parts[5]),float.Parse(parts[6])));
-			steerings.Add(Quaternion.Euler(0,float.Parse(parts[7]),0));
-			models.Add(Quaternion.Euler(float.Parse(parts[9]),0,float.Parse(parts[8])));
-			rpms.Add(float.Parse(parts[10]));
+			times.Add(float.Parse(parts[0],CultureInfo.InvariantCulture));
+			positions.Add(new Vector3(float.Parse(parts[1],CultureInfo.InvariantCulture),float.Parse(parts[2],CultureInfo.InvariantCulture),float.Parse(parts[3],CultureInfo.InvariantCulture)));
+			rotations.Add(Quaternion.Euler(float.Parse(parts[4],CultureInfo.InvariantCulture),float.Parse(parts[5],CultureInfo.InvariantCulture),float.Parse(parts[6],CultureInfo.InvariantCulture)));
+			steerings.Add(Quaternion.Euler(0,float.Parse(parts[7],CultureInfo.InvariantCulture),0));
+			models.Add(Quaternion.Euler(float.Parse(parts[9],CultureInfo.InvariantCulture),0,float.Parse(parts[8],CultureInfo.InvariantCulture)));
+			rpms.Add(float.Parse(parts[10],CultureInfo.InvariantCulture));
 		}
 	}
 

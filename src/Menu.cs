@@ -129,13 +129,10 @@ public class Menu : MonoBehaviour
 			levels[i].FindChild("Best").GetComponent<TextMesh>().text = "0";
 			levels[i].FindChild("Photo").renderer.material.mainTexture = defaultTexture;
 		}
-		if (dox!=null)
+		for (int i = 0; i < levels.Length; i++)
 		{
-			for (int i = 0; i < levels.Length; i++)
-			{
-				levels[i].FindChild("Best").GetComponent<TextMesh>().text = 
-					string.Format("{0:N0}",(PlayerPrefs.GetInt("HighScore"+(i+1),0)));
-			}
+			levels[i].FindChild("Best").GetComponent<TextMesh>().text = 
+				string.Format("{0:N0}",(PlayerPrefs.GetInt("HighScore"+(i+1),0)));
 		}
 	}
 	

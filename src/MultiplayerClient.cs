@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using System;
 using System.Xml;
+using System.Globalization;
 
 public class MultiplayerClient : MonoBehaviour
 {
@@ -175,7 +176,7 @@ public class MultiplayerClient : MonoBehaviour
 	{
 		if (include)
 		{
-			return Math.Round(val,3)+",";
+			return Math.Round(val,3).ToString(CultureInfo.InvariantCulture)+",";
 		};
 		return string.Empty;
 	}
@@ -193,7 +194,7 @@ public class MultiplayerClient : MonoBehaviour
 	{
 		if (val!=string.Empty)
 		{
-			return float.Parse(val);
+			return float.Parse(val,CultureInfo.InvariantCulture);
 		}
 		return current;
 	}

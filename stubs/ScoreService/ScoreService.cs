@@ -67,6 +67,14 @@ public static class ScoreService
 		case "GetLevelData":
 			return List(level, "id", "dat");
 		case "SetMaxRecord":
+			if (level.Count == 0)
+			{
+				// a level's first record
+				XmlElement first = (XmlElement)records.AppendChild(records.OwnerDocument.CreateElement("e"));
+				first.InnerXml = "<no>" + SecurityElement.Escape(q["l"]) + "</no><id>0</id><nme/><scr/><uid/><dat/>";
+				all.Add(first);
+				level.Add(first);
+			}
 			foreach (XmlElement record in level)
 			{
 				record["id"].InnerText = (all.Max(e => int.Parse(e["id"].InnerText)) + 1).ToString();
