@@ -314,7 +314,7 @@ public class CarScript : MonoBehaviour
 	
 	void ApplyForce(){
 		
-		rpm = Mathf.Clamp(rpm+(throttle+-Mathf.Abs(horizontal)*0.2f-0.5f)*50, 1000, 9000);
+		rpm = Mathf.Clamp(rpm+(throttle-Mathf.Abs(horizontal)*0.2f-0.5f)*50, 1000, 9000);
 		if(throttle < 0)
 			rpm = rpm%1999;
 		if(rpm == 9000)

@@ -111,7 +111,6 @@ public class GameLoop : MonoBehaviour
 		remote.gameObject.SetActive(false);
 		Screen.sleepTimeout = SleepTimeout.NeverSleep;
 		controlScript = car.GetComponent<PlayerControl>();
-		float camOffset = (((float)Screen.width/(float)Screen.height) - 1.333334f) * 15f;
 		Time.timeScale = 0;
 		UpdateGhostMode();
 		UpdateSoundMode();
@@ -422,7 +421,7 @@ public class GameLoop : MonoBehaviour
 		}
 	}
 
-	System.Collections.IEnumerator ShowDelayedOverMenu(float delay, bool isOver)
+	IEnumerator ShowDelayedOverMenu(float delay, bool isOver)
 	{
 		gameOver = isOver;
 		yield return new WaitForSeconds(delay);
@@ -483,7 +482,7 @@ public class GameLoop : MonoBehaviour
 		{
 			lastUIUpdate = Time.time;
 			timeText.text = string.Format("{0:D2}:{1:D2}",
-			                              timeLeft / 60, (int)(timeLeft % 60));
+			                              timeLeft / 60, timeLeft % 60);
 			collectText.text = checkInCount + " of " + totalCheckCount;
 			scoreText.text = string.Format("{0:N0}", (int)score);
 		}
@@ -545,8 +544,7 @@ public class GameLoop : MonoBehaviour
 		if (isOver && finishChecked)
 		{
 			UpdateUI(true);
-			int 
-			highScore = PlayerPrefs.GetInt("HighScore" + currentLevel, 0);
+			int highScore = PlayerPrefs.GetInt("HighScore" + currentLevel, 0);
 			if (score > highScore)
 			{
 				PlayerPrefs.SetInt("HighScore" + currentLevel, (int)score);

@@ -177,7 +177,7 @@ public class MultiplayerClient : MonoBehaviour
 		if (include)
 		{
 			return Math.Round(val,3).ToString(CultureInfo.InvariantCulture)+",";
-		};
+		}
 		return string.Empty;
 	}
 	
