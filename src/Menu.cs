@@ -26,7 +26,7 @@ public class Menu : MonoBehaviour
 	{
 		Application.targetFrameRate = 60;
 		Time.timeScale = 1;
-		Screen.sleepTimeout = -1;
+		Screen.sleepTimeout = SleepTimeout.NeverSleep;
 
 		// Set the GhostMode
 		UpdateGhostMode(false);
