@@ -57,7 +57,7 @@ public class GameLoop : MonoBehaviour
 	private RaycastHit hit;
 	private PlayerControl controlScript;
 	public float score, opscore;
-	private List<CheckPo> points = new List<CheckPo>();
+	private List<CheckpointPlace> points = new List<CheckpointPlace>();
 	private int lastCheckIn = -1;
 	private int checkInCount, totalCheckCount, gameDuration;
 	private bool gameStarted, once = true;
@@ -432,7 +432,7 @@ public class GameLoop : MonoBehaviour
 	{
 		for (int i = 0; i < Mathf.Max(0, checkPoint - 4); i++)
 		{
-			CheckPo testPoint = points[i];
+			CheckpointPlace testPoint = points[i];
 			if (testPoint.go)
 			{
 				testPoint.go.SendMessage("Missed");
@@ -441,7 +441,7 @@ public class GameLoop : MonoBehaviour
 
 		for (int i = checkPoint; i < Mathf.Min(points.Count, checkPoint + 5); i++)
 		{
-			CheckPo testPoint = points[i];
+			CheckpointPlace testPoint = points[i];
 			if (!testPoint.go)
 			{
 				GameObject go = (GameObject)Instantiate(checkPointPrefab, testPoint.pos, Quaternion.identity);
@@ -465,7 +465,7 @@ public class GameLoop : MonoBehaviour
 		points.Clear();
 		for (int i = 0; i < lines.Length; i++)
 		{
-			CheckPo check = new CheckPo();
+			CheckpointPlace check = new CheckpointPlace();
 			if (lines[i].Length > 0)
 			{
 				string[] tokens = lines[i].Trim().Split(',');

@@ -38,7 +38,7 @@ public class GhostRace : MonoBehaviour
 	public Modes mode = Modes.PLAY;
 	bool started;
 	float lastUpdate;
-	Transform proximetyCar;
+	Transform proximityCar;
 	Material[] modelMaterials;
 	
 	public enum Modes {RECORD,PLAY};
@@ -53,7 +53,7 @@ public class GhostRace : MonoBehaviour
 		}
 		if (carScript)
 		{
-			proximetyCar = carScript.transform;
+			proximityCar = carScript.transform;
 		}
 	}
 	
@@ -107,7 +107,7 @@ public class GhostRace : MonoBehaviour
 				SetTarget();
 				if (!isReplay)
 				{
-					float distAlpha = Mathf.Clamp((transform.position-proximetyCar.position).magnitude/20,0,1);
+					float distAlpha = Mathf.Clamp((transform.position-proximityCar.position).magnitude/20,0,1);
 					Color col = new Color(1,1,1,distAlpha);
 					for (int i=0; i<modelMaterials.Length; i++)
 					{

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public class CheckPo
+public class CheckpointPlace
 {
 	public Vector3 pos;
 	public GameObject go;
