@@ -393,8 +393,8 @@ public class GameLoop : MonoBehaviour
 		{
 			if (!isReplay || (gameMode == GameMode.MULTI))
 			{
-				float sc = Mathf.Max(0, gameDuration - (Time.time - timeStarted));
-				if (!finishChecked) score = (int)(score + (sc * 10f));
+				float secondsLeft = Mathf.Max(0, gameDuration - (Time.time - timeStarted));
+				if (!finishChecked) score = (int)(score + (secondsLeft * 10f));
 				finishChecked = true;
 				allowScore = false;
 				UpdateUI(true);
